@@ -63,9 +63,9 @@ function Invoke-WFServer {
     catch {
         $code = 0
         try { $code = [int]$_.Exception.Response.StatusCode } catch { }
-        if ($code -eq 401) { throw 'Dieses Werkzeug ist nicht mehr mit dem Dashboard verbunden. Bitte oben rechts neu verbinden.' }
+        if ($code -eq 401) { throw 'Dieses Werkzeug ist nicht mehr mit dem Dashboard verbunden, bitte oben rechts neu verbinden.' }
         if ($code) { throw "Das Dashboard hat die Anfrage abgelehnt (Fehler $code)." }
-        throw 'Das Dashboard ist nicht erreichbar. Bitte die Internetverbindung prüfen.'
+        throw 'Das Dashboard ist nicht erreichbar, bitte die Internetverbindung prüfen.'
     }
 }
 
