@@ -136,6 +136,12 @@ namespace GalteBex
                 Assert.Equal("/userdata/galtebex/werk.img", File.ReadAllText(Path.Combine(u.Lyra, "werk.txt")).Trim());
                 Assert.False(File.Exists(Path.Combine(ordner, "galtebex.json")));
                 Assert.Equal("Lyra im Werkszustand", ((IDictionary)s["Ergebnis"])["Titel"]);
+
+                var image = new Hashtable { { "datei", "lyra.img" }, { "befehl", "echo kaputt; exit 3" },
+                    { "sha256", Kern.Txt(Kern.Feld(Umgebung.Geraet(manifest, "lyra"), "image"), "sha256") } };
+                var geraet = new Hashtable { { "id", "lyra" }, { "art", "usb" }, { "image", image } };
+                Assert.Contains("Fehler 3", Assert.Throws<KernFehler>(() => k.Rufe("Invoke-WFAuftrag", ("Stand", s), ("Geraet", geraet),
+                    ("Manifest", manifest), ("Basis", basis), ("Code", "ABCDEFGHJK"))).Message);
             }
             finally { Directory.Delete(u.Lyra, true); }
         }

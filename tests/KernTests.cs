@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -61,6 +62,11 @@ namespace GalteBex
                 File.Delete(pfad);
                 Assert.Contains("beschädigt", Assert.Throws<KernFehler>(() => laden()).Message);
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(pfad), Path.GetFileName(pfad) + "*"));
+
+                // aus einem Ordner statt vom Server
+                File.WriteAllText(Path.Combine(u.Daten, "lokal.bin"), "aus dem Ordner");
+                var lokal = new Hashtable { { "datei", "lokal.bin" }, { "sha256", Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(u.Daten, "lokal.bin")))) } };
+                Assert.Equal("aus dem Ordner", File.ReadAllText((string)k.Eins("Get-WFDatei", ("Stand", s), ("Eintrag", lokal), ("Basis", u.Daten), ("Titel", "Lokal"), ("Endung", ".bin"))));
             }
             finally { File.WriteAllText(server, "neue Fassung"); }
         }
