@@ -116,6 +116,8 @@ function Get-WFDatei {
     Write-WFLog $Stand "$Titel wird geladen: $quelle"
     $teil = $ziel + '.teil'
     $ein = $null; $aus = $null; $antwort = $null; $geschafft = $false
+    # die Prüfsumme entsteht beim Laden, ohne die Datei danach noch einmal zu lesen
+    $sha = [Security.Cryptography.SHA256]::Create()
     try {
         if ($Basis -match '^https?://') {
             $antwort = [Net.WebRequest]::Create($quelle).GetResponse()
@@ -130,12 +132,15 @@ function Get-WFDatei {
         while (($n = $ein.Read($puffer, 0, $puffer.Length)) -gt 0) {
             Test-WFAbbruch $Stand
             $aus.Write($puffer, 0, $n)
+            [void]$sha.TransformBlock($puffer, 0, $n, $null, 0)
             $geladen += $n
             if ($gesamt -gt 0) {
                 $Stand.Prozent = [Math]::Min(100, [Math]::Floor($geladen * 100 / $gesamt))
                 $Stand.Text = '{0:0.0} von {1:0.0} MB' -f ($geladen / 1MB), ($gesamt / 1MB)
             }
         }
+        [void]$sha.TransformFinalBlock($puffer, 0, 0)
+        $summe = [BitConverter]::ToString($sha.Hash).Replace('-', '').ToLowerInvariant()
         $geschafft = $true
     }
     catch {
@@ -146,9 +151,10 @@ function Get-WFDatei {
         if ($aus) { $aus.Dispose() }
         if ($ein) { $ein.Dispose() }
         if ($antwort) { $antwort.Dispose() }
+        $sha.Dispose()
         if (-not $geschafft) { Remove-Item -LiteralPath $teil -Force -ErrorAction SilentlyContinue }
     }
-    if ((Get-WFHash $teil) -ne $hash) {
+    if ($summe -ne $hash) {
         Remove-Item -LiteralPath $teil -Force
         throw ('„{0}“ kam beschädigt an (Prüfsumme falsch), bitte neu starten.' -f $Eintrag.datei)
     }
