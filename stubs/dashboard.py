@@ -22,6 +22,11 @@ anfragen = {}    # geraete_token -> {name, code, zeit, status, werkzeug_token}
 werkzeuge = {}   # werkzeug_token -> name
 
 
+def offen(code):
+    """Die wartende Anfrage zu einem Code, sonst None (unter der Sperre rufen)."""
+    return next((a for a in anfragen.values() if a["code"] == code and a["status"] == "wartet"), None)
+
+
 def ergaenzen(knoten):
     """Füllt sha256 und groesse jedes Datei-Eintrags aus der Datei."""
     if isinstance(knoten, dict):
@@ -76,7 +81,7 @@ class Dashboard(BaseHTTPRequestHandler):
         if url.path == "/verbinden":
             code = parse_qs(url.query).get("code", [""])[0]
             with sperre:
-                anfrage = next((a for a in anfragen.values() if a["code"] == code and a["status"] == "wartet"), None)
+                anfrage = offen(code)
             if anfrage is None:
                 return self.seite("<p>Dieser Code ist unbekannt oder schon erledigt.</p>")
             c, n = html.escape(code), html.escape(anfrage["name"])
@@ -119,7 +124,7 @@ class Dashboard(BaseHTTPRequestHandler):
                     antwort.update(werkzeug_token=anfrage["werkzeug_token"], betrieb=BETRIEB, nutzer=NUTZER)
                 return self.antworten(200, antwort)
             if pfad == "/verbinden":
-                anfrage = next((a for a in anfragen.values() if a["code"] == daten.get("code") and a["status"] == "wartet"), None)
+                anfrage = offen(daten.get("code"))
                 if anfrage is None:
                     return self.seite("<p>Dieser Code ist unbekannt oder schon erledigt.</p>")
                 if daten.get("antwort") == "ja":
