@@ -764,11 +764,11 @@ namespace GalteBex
             var uhr = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
             // Quotes are removed so the address stays a single quoted argument for explorer.exe.
             Action oeffneSeite = delegate { try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + adresse.Replace("\"", "") + "\"") { UseShellExecute = false }); } catch { } };
-            bool fragt = false;
+            bool fragt = false, zu = false;
 
             oeffnen.Click += delegate { if (adresse != null) oeffneSeite(); };
             schliessen.Click += delegate { dlg.Close(); };
-            dlg.Closed += delegate { uhr.Stop(); };
+            dlg.Closed += delegate { zu = true; uhr.Stop(); };
             uhr.Tick += delegate
             {
                 // The flag prevents a new poll while the previous one is still waiting. There is
@@ -816,6 +816,8 @@ namespace GalteBex
                     var d = abfrage.Value.Eins("Start-WFVerbinden", new Tr("Name", name));
                     Ui(delegate
                     {
+                        // Closed before the answer: no browser and no polling.
+                        if (zu) return;
                         codeText.Text = Kern.Txt(d, "benutzer_code", "?");
                         adresse = Kern.Txt(d, "adresse", null);
                         geraeteToken = Kern.Txt(d, "geraete_token", null);
