@@ -112,39 +112,39 @@ namespace GalteBex
             }
             catch { }
 
-            StandText = Ci<TextBlock>("StandText");
-            NeuLink = Ci<TextBlock>("NeuLink");
-            LadeText = Ci<TextBlock>("LadeText");
-            LadeFehler = Ci<TextBlock>("LadeFehler");
-            LadeFehlerBlock = Ci<StackPanel>("LadeFehlerBlock");
-            ZielTitel = Ci<TextBlock>("ZielTitel");
-            ZielHinweis = Ci<TextBlock>("ZielHinweis");
-            ZielBlock = Ci<StackPanel>("ZielBlock");
-            WlanNameLeer = Ci<TextBlock>("WlanNameLeer");
-            WlanPasswortLeer = Ci<TextBlock>("WlanPasswortLeer");
-            WlanBlock = Ci<StackPanel>("WlanBlock");
-            WlanHinweis = Ci<TextBlock>("WlanHinweis");
-            CodeNr = Ci<TextBlock>("CodeNr");
-            CodeHinweis = Ci<TextBlock>("CodeHinweis");
-            CodeBlock = Ci<StackPanel>("CodeBlock");
-            Kacheln = Ci<Grid>("Kacheln");
-            Liste = Ci<ComboBox>("Liste");
-            Segmente = Ci<Border>("Segmente");
-            Einrichten = Ci<RadioButton>("Einrichten");
-            Werks = Ci<RadioButton>("Werks");
-            WlanName = Ci<TextBox>("WlanName");
-            WlanPasswort = Ci<PasswordBox>("WlanPasswort");
-            Code = Ci<TextBox>("Code");
-            Start = Ci<Button>("Start");
-            NochmalKnopf = Ci<Button>("NochmalKnopf");
-            Schritt = Ci<TextBlock>("Schritt");
-            Detail = Ci<TextBlock>("Detail");
-            Balken = Ci<ProgressBar>("Balken");
-            Protokoll = Ci<TextBox>("Protokoll");
-            VerbundenText = Ci<TextBlock>("VerbundenText");
-            VerbundenBlock = Ci<StackPanel>("VerbundenBlock");
-            VerbindenLink = Ci<TextBlock>("VerbindenLink");
-            TrennenLink = Ci<TextBlock>("TrennenLink");
+            StandText = Finde<TextBlock>("StandText");
+            NeuLink = Finde<TextBlock>("NeuLink");
+            LadeText = Finde<TextBlock>("LadeText");
+            LadeFehler = Finde<TextBlock>("LadeFehler");
+            LadeFehlerBlock = Finde<StackPanel>("LadeFehlerBlock");
+            ZielTitel = Finde<TextBlock>("ZielTitel");
+            ZielHinweis = Finde<TextBlock>("ZielHinweis");
+            ZielBlock = Finde<StackPanel>("ZielBlock");
+            WlanNameLeer = Finde<TextBlock>("WlanNameLeer");
+            WlanPasswortLeer = Finde<TextBlock>("WlanPasswortLeer");
+            WlanBlock = Finde<StackPanel>("WlanBlock");
+            WlanHinweis = Finde<TextBlock>("WlanHinweis");
+            CodeNr = Finde<TextBlock>("CodeNr");
+            CodeHinweis = Finde<TextBlock>("CodeHinweis");
+            CodeBlock = Finde<StackPanel>("CodeBlock");
+            Kacheln = Finde<Grid>("Kacheln");
+            Liste = Finde<ComboBox>("Liste");
+            Segmente = Finde<Border>("Segmente");
+            Einrichten = Finde<RadioButton>("Einrichten");
+            Werks = Finde<RadioButton>("Werks");
+            WlanName = Finde<TextBox>("WlanName");
+            WlanPasswort = Finde<PasswordBox>("WlanPasswort");
+            Code = Finde<TextBox>("Code");
+            Start = Finde<Button>("Start");
+            NochmalKnopf = Finde<Button>("NochmalKnopf");
+            Schritt = Finde<TextBlock>("Schritt");
+            Detail = Finde<TextBlock>("Detail");
+            Balken = Finde<ProgressBar>("Balken");
+            Protokoll = Finde<TextBox>("Protokoll");
+            VerbundenText = Finde<TextBlock>("VerbundenText");
+            VerbundenBlock = Finde<StackPanel>("VerbundenBlock");
+            VerbindenLink = Finde<TextBlock>("VerbindenLink");
+            TrennenLink = Finde<TextBlock>("TrennenLink");
 
             VerbindenLink.MouseLeftButtonUp += delegate { Verbinden(); };
             TrennenLink.MouseLeftButtonUp += delegate { Trennen(); };
@@ -190,7 +190,7 @@ namespace GalteBex
             Hinweise();
         }
 
-        private T Ci<T>(string n) { return (T)Window.FindName(n); }
+        private T Finde<T>(string n) { return (T)Window.FindName(n); }
         private void Ui(Action a) { Window.Dispatcher.BeginInvoke(a); }
 
         // ---------- Manifest ----------
@@ -265,10 +265,10 @@ namespace GalteBex
                 Grid.SetColumn(k, i);
                 Kacheln.Children.Add(k);
             }
-            var stand = Kern.Txt(manifest, "stand", "");
+            var listenStand = Kern.Txt(manifest, "stand", "");
             var text = "Werkzeug " + Programm.Version + " für Windows";
             DateTime geraetelisteVom;
-            if (DateTime.TryParseExact(stand, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+            if (DateTime.TryParseExact(listenStand, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out geraetelisteVom))
                 text += "\nGeräteliste vom " + geraetelisteVom.ToString("dd.MM.yyyy");
             else if (!basis.StartsWith("http")) text += "\nGeräteliste vom Test";
@@ -439,7 +439,7 @@ namespace GalteBex
                     if (g != Geraet || laeuft) return;
                     // The list is rebuilt only when the set of Kennung values or the item count
                     // changed, so a steady poll does not reset the selection.
-                    if (String(liste) != String(medien) || Liste.Items.Count != liste.Count)
+                    if (Kennungen(liste) != Kennungen(medien) || Liste.Items.Count != liste.Count)
                     {
                         // Die Nummer des Datenträgers kann von einem Einstecken zum nächsten wechseln;
                         // das Laufwerk bleibt gewählt, so lange die Karte da ist.
@@ -890,6 +890,6 @@ namespace GalteBex
         /// A list is identified by its joined Kennung values, for example "A;B". This is used to
         /// detect when the card set has changed.
         /// </summary>
-        static string String(List<object> x) { return string.Join(";", x.Select(o => Kern.Txt(o, "Kennung", ""))); }
+        static string Kennungen(List<object> x) { return string.Join(";", x.Select(o => Kern.Txt(o, "Kennung", ""))); }
     }
 }

@@ -28,7 +28,7 @@ namespace GalteBex
         [Fact]
         public void FensterHatAlleElemente()
         {
-            Pruefe("Fenster.xaml", "Fenster.cs", "Ci<(\\w+)>\\(\"(\\w+)\"\\)");
+            Pruefe("Fenster.xaml", "Fenster.cs", "Finde<(\\w+)>\\(\"(\\w+)\"\\)");
             var kachel = XDocument.Load(Umgebung.Pfad("src", "Fenster.xaml")).Descendants()
                 .Single(e => e.Name.LocalName == "Style" && (string)e.Attribute(X + "Key") == "Kachel");
             Assert.Equal("Button", (string)kachel.Attribute("TargetType"));
