@@ -149,7 +149,7 @@ namespace GalteBex
             VerbindenLink.MouseLeftButtonUp += delegate { Verbinden(); };
             TrennenLink.MouseLeftButtonUp += delegate { Trennen(); };
             var verbindung = Verbindung.Lesen();
-            werkzeugToken = verbindung.Item1; betrieb = verbindung.Item2;
+            werkzeugToken = verbindung.Token; betrieb = verbindung.Betrieb;
             StandText.Text = "Werkzeug " + Programm.Version + " für Windows";
             // The Wi-Fi name saved by the last start is filled in. A missing file is ignored.
             try { WlanName.Text = File.ReadAllText(Path.Combine(Programm.Ordner, "wlan-name.txt")).Trim(); } catch { }
@@ -229,7 +229,7 @@ namespace GalteBex
                         Aufbauen();
                     });
                     // Der Kern wird jetzt schon geladen, damit der erste Start nicht darauf warten muss.
-                    var vordem = arbeit.Value;
+                    _ = arbeit.Value;
                 }
                 catch (Exception x)
                 {
@@ -670,7 +670,7 @@ namespace GalteBex
                     var datei = arbeit.Value.Eins("Get-WFDatei", new Tr("Stand", s), new Tr("Eintrag", eintrag), new Tr("Basis", b), new Tr("Titel", "Neue Fassung " + version), new Tr("Endung", ".exe"))?.ToString();
                     // Erst prüfen, dann die laufende Datei ersetzen (Windows erlaubt das Umbenennen
                     // einer laufenden EXE), zur Not bleibt die alte als ".alt" daneben stehen.
-                    var kopf = FileVersionInfo.GetVersionInfo((string)datei).ProductVersion ?? "";
+                    var kopf = FileVersionInfo.GetVersionInfo(datei).ProductVersion ?? "";
                     // This is a prefix match, so a manifest version "1.4" accepts a file version
                     // "1.4.0".
                     if (!kopf.StartsWith(version)) throw new Exception("Die geladene Fassung passt nicht zur Geräteliste. Nichts geändert.");
@@ -679,10 +679,10 @@ namespace GalteBex
                     if (File.Exists(zur)) File.Delete(zur);
                     // The running EXE is renamed out of the way so the new file can take its name.
                     File.Move(neu, zur);
-                    try { File.Copy((string)datei, neu); }
+                    try { File.Copy(datei, neu); }
                     catch { File.Move(zur, neu); throw; }
 
-                    arbeit.Value.Rufe("Write-WFLog", new Tr("Stand", s), new Tr("Text", "Neue Fassung " + version + " eingesetzt: " + (object)neu));
+                    arbeit.Value.Rufe("Write-WFLog", new Tr("Stand", s), new Tr("Text", "Neue Fassung " + version + " eingesetzt: " + neu));
                     s["Ergebnis"] = new Hashtable { { "Titel", "Fassung " + version + " eingesetzt" }, { "Text", "Das Werkzeug startet neu." } };
                 }
                 catch (Exception x) { s["Fehler"] = x.Message; }
