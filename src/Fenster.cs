@@ -5,14 +5,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Management.Automation;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -35,7 +32,7 @@ namespace GalteBex
         private object manifest;
         private string basis = "";
         private List<object> geraete = new List<object>();
-        private System.Collections.Hashtable stand;
+        private Hashtable stand;
         private bool laeuft;
         private bool erneuern;
         private int index = -1;
@@ -501,12 +498,12 @@ namespace GalteBex
             });
         }
 
-        private System.Collections.Hashtable NeuerStand()
+        private Hashtable NeuerStand()
         {
-            return (System.Collections.Hashtable)abfrage.Value.Eins("New-WFStand");
+            return (Hashtable)abfrage.Value.Eins("New-WFStand");
         }
 
-        private void Beginnen(System.Collections.Hashtable s, bool alsUpdate)
+        private void Beginnen(Hashtable s, bool alsUpdate)
         {
             // Resetting gezeigt is needed because each job brings a fresh log list, and counting
             // starts again at zero.
@@ -577,7 +574,7 @@ namespace GalteBex
         }
 
         // Nur die neuen Zeilen werden angehängt.
-        private void ProtokollNachtragen(System.Collections.Hashtable s)
+        private void ProtokollNachtragen(Hashtable s)
         {
             var z = s["Protokoll"] as IList;
             if (z == null) return;
@@ -588,7 +585,7 @@ namespace GalteBex
             if (neu.Length > 0) { Protokoll.AppendText(neu.ToString()); Protokoll.ScrollToEnd(); }
         }
 
-        private void Beenden(System.Collections.Hashtable s)
+        private void Beenden(Hashtable s)
         {
             // Lines written after the last tick are flushed before the result is shown.
             ProtokollNachtragen(s);

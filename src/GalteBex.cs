@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -9,13 +8,9 @@ using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Reflection;
-using System.Resources;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace GalteBex
 {
@@ -31,8 +26,7 @@ namespace GalteBex
                 if (!File.Exists(Datei)) return (null, null);
                 // Zusatz is the entropy and must be the same bytes in Speichern, otherwise
                 // Unprotect throws and the catch yields (null, null).
-                var roh = System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(Datei), Zusatz,
-                                                      System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var roh = ProtectedData.Unprotect(File.ReadAllBytes(Datei), Zusatz, DataProtectionScope.CurrentUser);
                 var teile = Encoding.UTF8.GetString(roh).Split('\n');
                 // Only a first line of 32 to 128 lowercase hex characters counts as a token;
                 // anything else, including a wrong user scope, returns (null, null).
@@ -48,8 +42,7 @@ namespace GalteBex
             // A newline inside the token would shift the split in Lesen, since the first line is
             // taken as the token.
             var roh = Encoding.UTF8.GetBytes(token + "\n" + betrieb);
-            File.WriteAllBytes(Datei, System.Security.Cryptography.ProtectedData.Protect(roh, Zusatz,
-                                          System.Security.Cryptography.DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(Datei, ProtectedData.Protect(roh, Zusatz, DataProtectionScope.CurrentUser));
         }
 
         public static void Loeschen() { try { File.Delete(Datei); } catch { } }
